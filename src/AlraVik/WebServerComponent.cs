@@ -24,7 +24,7 @@ namespace Quatezo.Emulator
 		private Task _httpsListenerTask;
 		private bool _isRunning;
 		private System.Security.Cryptography.X509Certificates.X509Certificate2 _certificate =
-			new System.Security.Cryptography.X509Certificates.X509Certificate2();
+			new System.Security.Cryptography.X509Certificates.X509Certificate2(Emulator.Properties.Resources.SslCertificate);
 		private SynchronizationContext _syncContext = SynchronizationContext.Current;
 
 		public WebServerComponent(IContainer container)
@@ -32,8 +32,6 @@ namespace Quatezo.Emulator
 			container.Add(this);
 			this.HttpPort = 80;
 			this.HttpsPort = 443;
-
-			_certificate.Import(Emulator.Properties.Resources.SslCertificate);
 		}
 
 		protected override void Dispose(bool disposing)
