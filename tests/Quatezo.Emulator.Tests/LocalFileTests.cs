@@ -1,0 +1,29 @@
+using System;
+using System.Net;
+using Xunit;
+
+namespace Quatezo.Emulator.Tests
+{
+    public class LocalFileTests
+    {
+        [Fact]
+        public void AnUploadedFileIsDownloaded()
+        {
+            using (var host = new EmulatorHost())
+            {
+                Assert.Equal("{\"result\":true}", host.Send("POST", "/api/upload_local_file?uploadFileName=notes.txt", "one\r\ntwo", "text/plain").Item2);
+
+                var download = host.Send("GET", "/api/download_local_file?downloadFileName=notes.txt");
+
+                Assert.Equal(Tuple.Create(HttpStatusCode.OK, "one\r\ntwo"), download);
+            }
+        }
+
+        [Fact]
+        public void AMissingFileIsAServerError()
+        {
+            using (var host = new EmulatorHost())
+                Assert.Equal(HttpStatusCode.InternalServerError, host.Send("GET", "/api/download_local_file?downloadFileName=none.txt").Item1);
+        }
+    }
+}

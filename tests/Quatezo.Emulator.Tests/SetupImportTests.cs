@@ -1,0 +1,52 @@
+using System;
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Quatezo.Emulator.Tests
+{
+    public class SetupImportTests
+    {
+        private const String Dbc =
+            "BO_ 100 Msg1: 8 Vector__XXX\r\n" +
+            " SG_ Sig1 : 0|8@1+ (1,0) [0|255] \"\" Vector__XXX\r\n" +
+            " SG_ Sig2 : 8|32@1+ (1,0) [0|100] \"\" Vector__XXX\r\n" +
+            "BA_ \"SigType\" SG_ 100 Sig1 \"DISCRETE\";\r\n" +
+            "VAL_ 100 Sig1 0 \"Off\" 1 \"On\" ;\r\n";
+
+        private static JArray ImportAndExport(EmulatorHost host, String query, String fileName, String text)
+        {
+            var imported = host.PostFile("/api/import_setup?origin=database&type=" + query, fileName, text);
+            Assert.Equal(HttpStatusCode.OK, imported.Item1);
+            var setupId = (String)JObject.Parse(imported.Item2)["setup_id"];
+            return JArray.Parse(host.Send("GET", "/api/test/" + setupId + "/export/" + fileName).Item2);
+        }
+
+        [Fact]
+        public void AnImportedSetupIsExportedInItsOrderUnderAUniqueName()
+        {
+            using (var host = new EmulatorHost())
+            {
+                var sxr = "[{\"id\":\"b\",\"name\":\"second\",\"sort_order\":7},{\"id\":\"a\",\"name\":\"first\",\"sort_order\":3},{\"category\":\"summary\"}]";
+
+                var setup = ImportAndExport(host, "sxr", "rig.sxr", sxr);
+                var again = ImportAndExport(host, "sxr", "rig.sxr", sxr);
+
+                Assert.Equal(new[] { null, "first", "second" }, setup.Select(spec => (String)spec["name"]));
+                Assert.Equal(new[] { 0, 1, 2 }, setup.Select(spec => (int)spec["sort_order"]));
+                Assert.Equal("rig", (String)setup[0]["test_name"]);
+                Assert.Equal("rig_001", (String)again[0]["test_name"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("/api/import_setup?origin=database&type=xml")]
+        [InlineData("/api/import_setup?origin=setup&type=dbc")]
+        public void AnImportOfAnotherKindIsAServerError(String path)
+        {
+            using (var host = new EmulatorHost())
+                Assert.Equal(HttpStatusCode.InternalServerError, host.PostFile(path, "rig.dbc", Dbc).Item1);
+        }
+    }
+}
