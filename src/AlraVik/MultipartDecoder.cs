@@ -13,7 +13,7 @@ namespace Quatezo.Emulator
 			if (Find(content, 0, "--" + boundary + "\r\n") == 0)
 			{
 				int headerStart = boundary.Length + 4;
-				int bodyEnd = Find(content, headerStart, "--" + boundary);
+				int bodyEnd = Find(content, headerStart, "\r\n--" + boundary);
 				byte[] headers = Substring(content, headerStart, bodyEnd - headerStart);
 				HttpHeaders result = new HttpHeaders();
 				using (MemoryStream stream = new MemoryStream(headers))
@@ -56,7 +56,7 @@ namespace Quatezo.Emulator
 						return i - matched + 1;
 				}
 				else
-					matched = 0;
+					matched = data[i] == find[0] ? 1 : 0;
 			}
 
 			return -1; // not found

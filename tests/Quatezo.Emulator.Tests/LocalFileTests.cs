@@ -25,5 +25,17 @@ namespace Quatezo.Emulator.Tests
             using (var host = new EmulatorHost())
                 Assert.Equal(HttpStatusCode.InternalServerError, host.Send("GET", "/api/download_local_file?downloadFileName=none.txt").Item1);
         }
+
+        [Theory]
+        [InlineData("abc")]
+        [InlineData("line 1\r\nline 2\r\n")]
+        public void AReadFileIsKeptAndEchoedWhole(String text)
+        {
+            using (var host = new EmulatorHost())
+            {
+                Assert.Equal(text, host.PostFile("/api/read_local_file", "a.txt", text).Item2);
+                Assert.Equal(text, host.Send("GET", "/api/download_local_file?downloadFileName=a.txt").Item2);
+            }
+        }
     }
 }
