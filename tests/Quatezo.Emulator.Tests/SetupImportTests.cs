@@ -23,6 +23,11 @@ namespace Quatezo.Emulator.Tests
             return JArray.Parse(host.Send("GET", "/api/test/" + setupId + "/export/" + fileName).Item2);
         }
 
+        private static JObject Signal(JArray setup, String name)
+        {
+            return setup.Cast<JObject>().Single(spec => (String)spec["name"] == name);
+        }
+
         [Fact]
         public void AnImportedSetupIsExportedInItsOrderUnderAUniqueName()
         {
@@ -47,6 +52,19 @@ namespace Quatezo.Emulator.Tests
         {
             using (var host = new EmulatorHost())
                 Assert.Equal(HttpStatusCode.InternalServerError, host.PostFile(path, "rig.dbc", Dbc).Item1);
+        }
+
+        [Fact]
+        public void AVectorDatabaseGivesEnumerationsAndFloatSignals()
+        {
+            using (var host = new EmulatorHost())
+            {
+                var setup = ImportAndExport(host, "dbc", "bus.dbc", Dbc + "SIG_VALTYPE_ 100 Sig2 : 1;\r\n");
+
+                Assert.Equal("enumeration", (String)Signal(setup, "Sig1")["db_units"]);
+                Assert.Equal("{\"0\":\"Off\",\"1\":\"On\"}", Signal(setup, "Sig1")["enum"].ToString(Newtonsoft.Json.Formatting.None));
+                Assert.Equal("FLSB", (String)Signal(setup, "Sig2")["db_data_format"]);
+            }
         }
     }
 }

@@ -16,12 +16,12 @@ namespace Quatezo.Emulator.CAN
         private static Regex _re4 = new Regex(@"^\s*BO_ (\d+) ", RegexOptions.Compiled);
         private static Regex _re5 = new Regex(@"^\s*BO_ (\d+) (.+): (\d+) (.+)$", RegexOptions.Compiled);
         private static Regex _re6 = new Regex(@"^\s*CM_ SG_ \d+ (.+) ""(.+)"";$", RegexOptions.Compiled);
-        private static Regex _re7 = new Regex(@"^\s*SIG_VALTYPE_ \d+ (.-)\s-:\s-(\d+);$", RegexOptions.Compiled);
-        private static Regex _re8 = new Regex(@"^\s*BA_ ""SigType"" SG_ (\d+) (._) ""(.+)""", RegexOptions.Compiled);
-        private static Regex _re9 = new Regex(@"^\s*VAL_ (\d+) (.-) ", RegexOptions.Compiled);
-        private static Regex _re10 = new Regex(@"^\s*VAL_ \d+ .- (.+)$", RegexOptions.Compiled);
-        private static Regex _re11 = new Regex(@"(\d+) ""(.-)"" *", RegexOptions.Compiled);
-        private static Regex _re12 = new Regex(@"\d+ "".-"" *(.+)$", RegexOptions.Compiled);
+        private static Regex _re7 = new Regex(@"^\s*SIG_VALTYPE_ \d+ (.*?)\s*:\s*(\d+);$", RegexOptions.Compiled);
+        private static Regex _re8 = new Regex(@"^\s*BA_ ""SigType"" SG_ (\d+) (.+?) ""(.+)""", RegexOptions.Compiled);
+        private static Regex _re9 = new Regex(@"^\s*VAL_ (\d+) (.*?) ", RegexOptions.Compiled);
+        private static Regex _re10 = new Regex(@"^\s*VAL_ \d+ .*? (.+)$", RegexOptions.Compiled);
+        private static Regex _re11 = new Regex(@"(\d+) ""(.*?)"" *", RegexOptions.Compiled);
+        private static Regex _re12 = new Regex(@"\d+ "".*?"" *(.+)$", RegexOptions.Compiled);
         private static Regex _re13 = new Regex(@"^\s*SG_ ", RegexOptions.Compiled);
         private static Regex _re14 = new Regex(@"^\s*SG_ (.+) : (\d+)\|(\d+)@(\d+)([\-+]) \((.+),(.+)\) \[(.+)\|(.+)\] ""(.*)"" (.+)$", RegexOptions.Compiled);
 
@@ -417,7 +417,7 @@ namespace Quatezo.Emulator.CAN
                 for (int i = 0; i < parameters.Count; ++i)
                 {
                     var p = (JObject)parameters[i];
-                    if (p["name"].ToString() == name && valType != 0)
+                    if ((string)p["name"] == name && valType != 0)
                     {
                         if (valType == 1 || valType == 2)
                         {
@@ -505,7 +505,7 @@ namespace Quatezo.Emulator.CAN
                     for (int i = 0; i < parameters.Count; ++i)
                     {
                         var p = (JObject)parameters[i];
-                        if (p["name"].ToString() == name)
+                        if ((string)p["name"] == name)
                             p["db_units"] = "enumeration";
                     }
                 }
@@ -519,7 +519,7 @@ namespace Quatezo.Emulator.CAN
                 for (int i = 0; i < parameters.Count; ++i)
                 {
                     var p = (JObject)parameters[i];
-                    if (p["name"].ToString() == sigName && p["db_units"] != null && p["db_units"].ToString() == "enumeration")
+                    if ((string)p["name"] == sigName && p["db_units"] != null && p["db_units"].ToString() == "enumeration")
                     {
                         // Must happen after all signals have been initially read
                         var enumDict = new JObject();
