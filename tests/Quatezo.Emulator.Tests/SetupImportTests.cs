@@ -66,5 +66,12 @@ namespace Quatezo.Emulator.Tests
                 Assert.Equal("FLSB", (String)Signal(setup, "Sig2")["db_data_format"]);
             }
         }
+
+        [Fact]
+        public void AThirtyTwoBitSignalKeepsItsDeclaredMaximum()
+        {
+            using (var host = new EmulatorHost())
+                Assert.Equal(100.0, (double)Signal(ImportAndExport(host, "dbc", "bus.dbc", Dbc), "Sig2")["db_max"]);
+        }
     }
 }

@@ -472,13 +472,13 @@ namespace Quatezo.Emulator.CAN
                 {
                     if (p["db_data_format"].ToString().StartsWith("U"))
                     {
-                        maxTestValue = ((1 << (int)p["db_bit_length"].Value<uint>()) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
+                        maxTestValue = ((1L << (int)p["db_bit_length"].Value<uint>()) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
                         minTestValue = ((1 << (0)) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
                     }
                     else if (p["db_data_format"].ToString().StartsWith("S"))
                     {
-                        maxTestValue = ((1 << ((int)p["db_bit_length"].Value<uint>() - 1)) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
-                        minTestValue = ((1 << ((int)p["db_bit_length"].Value<uint>() - 1)) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>()) * -1;
+                        maxTestValue = ((1L << ((int)p["db_bit_length"].Value<uint>() - 1)) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
+                        minTestValue = ((1L << ((int)p["db_bit_length"].Value<uint>() - 1)) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>()) * -1;
                     }
 
                     if (maxTestValue < p["db_max"].Value<double>())
