@@ -73,5 +73,21 @@ namespace Quatezo.Emulator.Tests
             using (var host = new EmulatorHost())
                 Assert.Equal(100.0, (double)Signal(ImportAndExport(host, "dbc", "bus.dbc", Dbc), "Sig2")["db_max"]);
         }
+
+        [Fact]
+        public void DuplicateEdaqSignalNamesAreNumberedOneToN()
+        {
+            using (var host = new EmulatorHost())
+            {
+                var txt = "value\tdataformat\tbitlength\tscale\toffset\tunits\tbitpos\tmin\tmax\tdescription\tid\tmask\r\n" +
+                    "0x100\tULSB\t8\t1\t0\tV\t16\t0\t255\tX\t1\t0x7FF\r\n" +
+                    "0x100\tULSB\t8\t1\t0\tV\t24\t0\t255\tX\t2\t0x7FF\r\n" +
+                    "0x100\tULSB\t8\t1\t0\tV\t32\t0\t255\tX\t3\t0x7FF\r\n";
+
+                var setup = ImportAndExport(host, "txt", "can.txt", txt);
+
+                Assert.Equal(new[] { "X#1", "X#2", "X#3" }, setup.Skip(1).Select(spec => (String)spec["name"]).OrderBy(name => name));
+            }
+        }
     }
 }

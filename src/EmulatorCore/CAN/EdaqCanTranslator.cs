@@ -174,7 +174,7 @@ namespace Quatezo.Emulator.CAN
                         valueMap[chname]--;
                         if (valueMap[chname] == 1)
                             valueMap[chname] = -1;
-                        msgs_summary[i]["name"] = msgs_summary[i]["name"] + "#" + Math.Min(1, count).ToString();
+                        msgs_summary[i]["name"] = msgs_summary[i]["name"] + "#" + ((count > 0) ? count : 1).ToString();
                         hasError = true;
                     }
                 }
