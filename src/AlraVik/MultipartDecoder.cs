@@ -10,9 +10,10 @@ namespace Quatezo.Emulator
 		public static Tuple<HttpHeaders, byte[]>[] Decode(byte[] content, string boundary)
 		{
 			List<Tuple<HttpHeaders, byte[]>> bodies = new List<Tuple<HttpHeaders, byte[]>>();
-			if (Find(content, 0, "--" + boundary + "\r\n") == 0)
+			int partStart = 0;
+			while (Find(content, partStart, "--" + boundary + "\r\n") == partStart)
 			{
-				int headerStart = boundary.Length + 4;
+				int headerStart = partStart + boundary.Length + 4;
 				int bodyEnd = Find(content, headerStart, "\r\n--" + boundary);
 				byte[] headers = Substring(content, headerStart, bodyEnd - headerStart);
 				HttpHeaders result = new HttpHeaders();
@@ -32,6 +33,7 @@ namespace Quatezo.Emulator
 						bodies.Add(Tuple.Create(result, body));
 					}
 				}
+				partStart = bodyEnd + 2;
 			}
 
 			return bodies.ToArray();

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Net;
+using System.Text;
 using Xunit;
 
 namespace Quatezo.Emulator.Tests
@@ -36,6 +38,16 @@ namespace Quatezo.Emulator.Tests
                 Assert.Equal(text, host.PostFile("/api/read_local_file", "a.txt", text).Item2);
                 Assert.Equal(text, host.Send("GET", "/api/download_local_file?downloadFileName=a.txt").Item2);
             }
+        }
+
+        [Fact]
+        public void EveryPartOfAPostedFormIsDecoded()
+        {
+            var body = "--BB\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\none\r\n--BB\r\nContent-Disposition: form-data; name=\"b\"\r\n\r\ntwo\r\n--BB--\r\n";
+
+            var parts = MultipartDecoder.Decode(Encoding.ASCII.GetBytes(body), "BB");
+
+            Assert.Equal(new[] { "one", "two" }, parts.Select(part => Encoding.ASCII.GetString(part.Item2)));
         }
     }
 }
