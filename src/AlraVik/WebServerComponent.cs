@@ -96,6 +96,7 @@ namespace Quatezo.Emulator
 		{
 			try
 			{
+				using (clientSocket)
 				using (cancellationToken.Register(() => clientSocket.Dispose()))
 				{
 					Stream clientStream = new NetworkStream(clientSocket);
@@ -106,6 +107,7 @@ namespace Quatezo.Emulator
 						clientStream = sslStream;
 					}
 
+					using (clientStream)
 					using (cancellationToken.Register(() => clientStream.Dispose()))
 					{
 						HttpStream httpStream = new HttpStream(clientStream);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -32,6 +33,19 @@ namespace Quatezo.Emulator.Tests
         {
             using (var host = new EmulatorHost())
                 Assert.Equal(HttpStatusCode.NotFound, host.Send("GET", "/api/nothing").Item1);
+        }
+
+        [Fact]
+        public void ABadlyFormedRequestClosesItsConnection()
+        {
+            using (var host = new EmulatorHost())
+            using (var client = new TcpClient(IPAddress.Loopback.ToString(), host.Server.HttpPort.Value) { ReceiveTimeout = 5000 })
+            {
+                var request = Encoding.ASCII.GetBytes("hello\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+
+                Assert.Equal(-1, client.GetStream().ReadByte());
+            }
         }
 
         [Fact]
