@@ -37,11 +37,12 @@ namespace Quatezo.Emulator.Tests
                 host.Send("PUT", "/api/tracked_db/setups/rig1/ch1", "{\"units\":\"V\"}");
 
                 var insert = JObject.Parse(host.Send("POST", "/api/tracked_db/setups/rig1/_delta", "{\"old\":{\"ch1\":null},\"new\":{\"ch1\":{}}}").Item2);
-                var delete = JObject.Parse(host.Send("POST", "/api/tracked_db/setups/rig1/_delta", "{\"old\":{\"ch9\":{}},\"new\":{\"ch9\":null}}").Item2);
+                var delete = JObject.Parse(host.Send("POST", "/api/tracked_db/setups/rig1/_delta", "{\"old\":{\"ch2\":null,\"ch9\":{}},\"new\":{\"ch2\":{},\"ch9\":null}}").Item2);
 
                 Assert.Equal("Conflict at ch1, insert on existing", (String)insert["error"]);
                 Assert.Equal("Conflict at ch9, delete on nonexisting", (String)delete["error"]);
                 Assert.Equal("{\"units\":\"V\"}", host.Send("GET", "/api/tracked_db/setups/rig1/ch1").Item2);
+                Assert.Equal("No such document", (String)JObject.Parse(host.Send("GET", "/api/tracked_db/setups/rig1/ch2").Item2)["error"]);
             }
         }
     }

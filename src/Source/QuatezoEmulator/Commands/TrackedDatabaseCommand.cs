@@ -192,7 +192,7 @@ namespace Quatezo.Emulator.ApiCommands {
                     changed = true;
                   }
                 }
-              });
+              }, () => err == null);
 
             if (err == null && changed) {
               comet_type = "#tracked_db_delta";

@@ -43,16 +43,17 @@ namespace Quatezo.Emulator
         }
 
         /// <summary>
-        /// Runs the body in one transaction, rolled back if it throws.
+        /// Runs the body in one transaction, rolled back if it throws or if commit, asked after it, says no.
         /// </summary>
-        public void Transaction(Action body)
+        public void Transaction(Action body, Func<bool> commit = null)
         {
             lock (_connection)
             {
                 using (var transaction = _connection.BeginTransaction())
                 {
                     body();
-                    transaction.Commit();
+                    if (commit == null || commit())
+                        transaction.Commit();
                 }
             }
         }
