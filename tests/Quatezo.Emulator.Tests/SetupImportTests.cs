@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
@@ -15,17 +16,19 @@ namespace Quatezo.Emulator.Tests
             "BA_ \"SigType\" SG_ 100 Sig1 \"DISCRETE\";\r\n" +
             "VAL_ 100 Sig1 0 \"Off\" 1 \"On\" ;\r\n";
 
+        private const String EdaqHeader = "value\tdataformat\tbitlength\tscale\toffset\tunits\tbitpos\tmin\tmax\tdescription\tid\tmask\r\n";
+
         private static JArray ImportAndExport(EmulatorHost host, String query, String fileName, String text)
         {
             var imported = host.PostFile("/api/import_setup?origin=database&type=" + query, fileName, text);
             Assert.Equal(HttpStatusCode.OK, imported.Item1);
             var setupId = (String)JObject.Parse(imported.Item2)["setup_id"];
-            return JArray.Parse(host.Send("GET", "/api/test/" + setupId + "/export/" + fileName).Item2);
+            return JArray.Parse(host.Send("GET", "/api/test/" + setupId + "/export/" + Path.GetFileName(fileName)).Item2);
         }
 
         private static JObject Signal(JArray setup, String name)
         {
-            return setup.Cast<JObject>().Single(spec => (String)spec["name"] == name);
+            return setup.Cast<JObject>().Single(spec => (String)spec["description"] == name);
         }
 
         [Fact]
@@ -54,12 +57,14 @@ namespace Quatezo.Emulator.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, host.PostFile(path, "rig.dbc", Dbc).Item1);
         }
 
-        [Fact]
-        public void AVectorDatabaseGivesEnumerationsAndFloatSignals()
+        [Theory]
+        [InlineData("dbc")]
+        [InlineData("dbc&extended_names=1")]
+        public void AVectorDatabaseGivesEnumerationsAndFloatSignals(String query)
         {
             using (var host = new EmulatorHost())
             {
-                var setup = ImportAndExport(host, "dbc", "bus.dbc", Dbc + "SIG_VALTYPE_ 100 Sig2 : 1;\r\n");
+                var setup = ImportAndExport(host, query, "bus.dbc", Dbc + "SIG_VALTYPE_ 100 Sig2 : 1;\r\n");
 
                 Assert.Equal("enumeration", (String)Signal(setup, "Sig1")["db_units"]);
                 Assert.Equal("{\"0\":\"Off\",\"1\":\"On\"}", Signal(setup, "Sig1")["enum"].ToString(Newtonsoft.Json.Formatting.None));
@@ -68,10 +73,34 @@ namespace Quatezo.Emulator.Tests
         }
 
         [Fact]
-        public void AThirtyTwoBitSignalKeepsItsDeclaredMaximum()
+        public void AThirtyTwoBitSignalKeepsItsDeclaredMaximumAndIsInvalidAtAllOnes()
         {
             using (var host = new EmulatorHost())
-                Assert.Equal(100.0, (double)Signal(ImportAndExport(host, "dbc", "bus.dbc", Dbc), "Sig2")["db_max"]);
+            {
+                var vector = Signal(ImportAndExport(host, "dbc", "bus.dbc", Dbc), "Sig2");
+                var edaq = ImportAndExport(host, "txt", "can.txt", EdaqHeader + "0x100\tULSB\t32\t1\t0\tV\t16\t0\t255\tX\t1\t0x7FF\r\n")[1];
+
+                Assert.Equal(100.0, (double)vector["db_max"]);
+                Assert.Equal(4294967295.0, (double)vector["invalid_data_output_value"]);
+                Assert.Equal(4294967295.0, (double)edaq["invalid_data_output_value"]);
+            }
+        }
+
+        [Fact]
+        public void ASignalWithoutLimitsSpansItsBitsAndTheTestIsNamedAfterTheFile()
+        {
+            using (var host = new EmulatorHost())
+            {
+                var dbc = "BO_ 100 Msg1: 8 Vector__XXX\r\n" +
+                    " SG_ Wide : 0|40@1+ (1,0) [0|0] \"\" Vector__XXX\r\n" +
+                    " SG_ Signed : 0|40@1- (1,0) [0|0] \"\" Vector__XXX\r\n";
+
+                var setup = ImportAndExport(host, "dbc", "cars/bus.dbc", dbc);
+
+                Assert.Equal("bus", (String)setup[0]["test_title"]);
+                Assert.Equal(1099511627775.0, (double)Signal(setup, "Wide")["db_max"]);
+                Assert.Equal(549755813887.0, (double)Signal(setup, "Signed")["db_max"]);
+            }
         }
 
         [Fact]
@@ -79,7 +108,7 @@ namespace Quatezo.Emulator.Tests
         {
             using (var host = new EmulatorHost())
             {
-                var txt = "value\tdataformat\tbitlength\tscale\toffset\tunits\tbitpos\tmin\tmax\tdescription\tid\tmask\r\n" +
+                var txt = EdaqHeader +
                     "0x100\tULSB\t8\t1\t0\tV\t16\t0\t255\tX\t1\t0x7FF\r\n" +
                     "0x100\tULSB\t8\t1\t0\tV\t24\t0\t255\tX\t2\t0x7FF\r\n" +
                     "0x100\tULSB\t8\t1\t0\tV\t32\t0\t255\tX\t3\t0x7FF\r\n";

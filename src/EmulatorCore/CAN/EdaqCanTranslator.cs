@@ -130,7 +130,7 @@ namespace Quatezo.Emulator.CAN
                         {
                             num_bits--;
                         }
-                        var zero_fill_value = ((1 << (int)num_bits) - 1) * cscale + coffset;
+                        var zero_fill_value = ((1L << (int)num_bits) - 1) * cscale + coffset;
 
                         var jchannel = new JObject(
                             new JProperty("db_msg_id", msgid),

@@ -9,7 +9,7 @@ namespace Quatezo.Emulator.CAN
 {
     public static class VectorCanTranslator
     {
-        private static Regex _re1 = new Regex(@"^.+(.+)\..+", RegexOptions.Compiled);
+        private static Regex _re1 = new Regex(@"^.*/(.+)\..+", RegexOptions.Compiled);
         private static Regex _re2 = new Regex(@"^(.+)/.+", RegexOptions.Compiled);
         private static Regex _re3 = new Regex(@"^.-(.+)\..+", RegexOptions.Compiled);
 
@@ -294,9 +294,9 @@ namespace Quatezo.Emulator.CAN
                                 else if (sig_max == 0 && sig_min == 0)
                                 {
                                     if (sign == "+")
-                                        sig_max = ((uint)(1 << ((int)bit_length - 1)) * sig_scale) + sig_offset;
+                                        sig_max = ((ulong.MaxValue >> (64 - (int)bit_length)) * sig_scale) + sig_offset;
                                     else
-                                        sig_max = (((uint)(1 << ((int)bit_length - 1)) >> 1) * sig_scale) + sig_offset;
+                                        sig_max = (((ulong.MaxValue >> (64 - (int)bit_length)) >> 1) * sig_scale) + sig_offset;
                                 }
                             }
 
@@ -330,7 +330,7 @@ namespace Quatezo.Emulator.CAN
                                     new JProperty("intercept", 0.0),
                                     new JProperty("applied", true)
                                 ))),
-                                new JProperty("invalid_data_output_value", (uint)(((1 << (int)bit_length) - 1) >> (sign == "+" ? 0 : 1)) * sig_scale + sig_offset),
+                                new JProperty("invalid_data_output_value", ((ulong.MaxValue >> (64 - (int)bit_length)) >> (sign == "+" ? 0 : 1)) * sig_scale + sig_offset),
                                 new JProperty("category", "source/hbm_cx23r/can"),
                                 new JProperty("description", sig_name)
                             );
@@ -417,7 +417,7 @@ namespace Quatezo.Emulator.CAN
                 for (int i = 0; i < parameters.Count; ++i)
                 {
                     var p = (JObject)parameters[i];
-                    if ((string)p["name"] == name && valType != 0)
+                    if ((string)p["description"] == name && valType != 0)
                     {
                         if (valType == 1 || valType == 2)
                         {
@@ -505,7 +505,7 @@ namespace Quatezo.Emulator.CAN
                     for (int i = 0; i < parameters.Count; ++i)
                     {
                         var p = (JObject)parameters[i];
-                        if ((string)p["name"] == name)
+                        if ((string)p["description"] == name)
                             p["db_units"] = "enumeration";
                     }
                 }
@@ -519,7 +519,7 @@ namespace Quatezo.Emulator.CAN
                 for (int i = 0; i < parameters.Count; ++i)
                 {
                     var p = (JObject)parameters[i];
-                    if ((string)p["name"] == sigName && p["db_units"] != null && p["db_units"].ToString() == "enumeration")
+                    if ((string)p["description"] == sigName && p["db_units"] != null && p["db_units"].ToString() == "enumeration")
                     {
                         // Must happen after all signals have been initially read
                         var enumDict = new JObject();
