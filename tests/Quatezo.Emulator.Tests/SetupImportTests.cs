@@ -86,20 +86,24 @@ namespace Quatezo.Emulator.Tests
             }
         }
 
-        [Fact]
-        public void ASignalWithoutLimitsSpansItsBitsAndTheTestIsNamedAfterTheFile()
+        [Theory]
+        [InlineData("x-ray.dbc")]
+        [InlineData("cars/x-ray.dbc")]
+        public void EachSignalTakesTheRangeOfItsBitsAndTheTestIsNamedAfterTheFile(String fileName)
         {
             using (var host = new EmulatorHost())
             {
                 var dbc = "BO_ 100 Msg1: 8 Vector__XXX\r\n" +
                     " SG_ Wide : 0|40@1+ (1,0) [0|0] \"\" Vector__XXX\r\n" +
-                    " SG_ Signed : 0|40@1- (1,0) [0|0] \"\" Vector__XXX\r\n";
+                    " SG_ Signed : 0|40@1- (1,0) [0|0] \"\" Vector__XXX\r\n" +
+                    " SG_ Offset : 48|8@1- (1,-10) [-130|100] \"\" Vector__XXX\r\n";
 
-                var setup = ImportAndExport(host, "dbc", "cars/bus.dbc", dbc);
+                var setup = ImportAndExport(host, "dbc", fileName, dbc);
 
-                Assert.Equal("bus", (String)setup[0]["test_title"]);
+                Assert.Equal("x-ray", (String)setup[0]["test_title"]);
                 Assert.Equal(1099511627775.0, (double)Signal(setup, "Wide")["db_max"]);
                 Assert.Equal(549755813887.0, (double)Signal(setup, "Signed")["db_max"]);
+                Assert.Equal(-130.0, (double)Signal(setup, "Offset")["db_min"]);
             }
         }
 

@@ -11,7 +11,7 @@ namespace Quatezo.Emulator.CAN
     {
         private static Regex _re1 = new Regex(@"^.*/(.+)\..+", RegexOptions.Compiled);
         private static Regex _re2 = new Regex(@"^(.+)/.+", RegexOptions.Compiled);
-        private static Regex _re3 = new Regex(@"^.-(.+)\..+", RegexOptions.Compiled);
+        private static Regex _re3 = new Regex(@"^.*?(.+)\..+", RegexOptions.Compiled);
 
         private static Regex _re4 = new Regex(@"^\s*BO_ (\d+) ", RegexOptions.Compiled);
         private static Regex _re5 = new Regex(@"^\s*BO_ (\d+) (.+): (\d+) (.+)$", RegexOptions.Compiled);
@@ -478,7 +478,7 @@ namespace Quatezo.Emulator.CAN
                     else if (p["db_data_format"].ToString().StartsWith("S"))
                     {
                         maxTestValue = ((1L << ((int)p["db_bit_length"].Value<uint>() - 1)) - 1) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
-                        minTestValue = ((1L << ((int)p["db_bit_length"].Value<uint>() - 1)) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>()) * -1;
+                        minTestValue = -(1L << ((int)p["db_bit_length"].Value<uint>() - 1)) * p["db_scale"].Value<double>() + p["db_offset"].Value<double>();
                     }
 
                     if (maxTestValue < p["db_max"].Value<double>())
