@@ -9,21 +9,20 @@ namespace Quatezo.Emulator.CAN
 {
     public static class VectorCanTranslator
     {
-        private static Regex _re1 = new Regex(@"^.*/(.+)\..+", RegexOptions.Compiled);
-        private static Regex _re2 = new Regex(@"^(.+)/.+", RegexOptions.Compiled);
-        private static Regex _re3 = new Regex(@"^.*?(.+)\..+", RegexOptions.Compiled);
+        private static Regex _pathFileNameRE = new Regex(@"^.*/(.+)\..+", RegexOptions.Compiled);
+        private static Regex _fileNameRE = new Regex(@"^.*?(.+)\..+", RegexOptions.Compiled);
 
-        private static Regex _re4 = new Regex(@"^\s*BO_ (\d+) ", RegexOptions.Compiled);
-        private static Regex _re5 = new Regex(@"^\s*BO_ (\d+) (.+): (\d+) (.+)$", RegexOptions.Compiled);
-        private static Regex _re6 = new Regex(@"^\s*CM_ SG_ \d+ (.+) ""(.+)"";$", RegexOptions.Compiled);
-        private static Regex _re7 = new Regex(@"^\s*SIG_VALTYPE_ \d+ (.*?)\s*:\s*(\d+);$", RegexOptions.Compiled);
-        private static Regex _re8 = new Regex(@"^\s*BA_ ""SigType"" SG_ (\d+) (.+?) ""(.+)""", RegexOptions.Compiled);
-        private static Regex _re9 = new Regex(@"^\s*VAL_ (\d+) (.*?) ", RegexOptions.Compiled);
-        private static Regex _re10 = new Regex(@"^\s*VAL_ \d+ .*? (.+)$", RegexOptions.Compiled);
-        private static Regex _re11 = new Regex(@"(\d+) ""(.*?)"" *", RegexOptions.Compiled);
-        private static Regex _re12 = new Regex(@"\d+ "".*?"" *(.+)$", RegexOptions.Compiled);
-        private static Regex _re13 = new Regex(@"^\s*SG_ ", RegexOptions.Compiled);
-        private static Regex _re14 = new Regex(@"^\s*SG_ (.+) : (\d+)\|(\d+)@(\d+)([\-+]) \((.+),(.+)\) \[(.+)\|(.+)\] ""(.*)"" (.+)$", RegexOptions.Compiled);
+        private static Regex _messageIdRE = new Regex(@"^\s*BO_ (\d+) ", RegexOptions.Compiled);
+        private static Regex _messageRE = new Regex(@"^\s*BO_ (\d+) (.+): (\d+) (.+)$", RegexOptions.Compiled);
+        private static Regex _signalCommentRE = new Regex(@"^\s*CM_ SG_ \d+ (.+) ""(.+)"";$", RegexOptions.Compiled);
+        private static Regex _signalValueTypeRE = new Regex(@"^\s*SIG_VALTYPE_ \d+ (.*?)\s*:\s*(\d+);$", RegexOptions.Compiled);
+        private static Regex _signalTypeRE = new Regex(@"^\s*BA_ ""SigType"" SG_ (\d+) (.+?) ""(.+)""", RegexOptions.Compiled);
+        private static Regex _valueTableRE = new Regex(@"^\s*VAL_ (\d+) (.*?) ", RegexOptions.Compiled);
+        private static Regex _valueTableEntriesRE = new Regex(@"^\s*VAL_ \d+ .*? (.+)$", RegexOptions.Compiled);
+        private static Regex _valueEntryRE = new Regex(@"(\d+) ""(.*?)"" *", RegexOptions.Compiled);
+        private static Regex _nextValueEntriesRE = new Regex(@"\d+ "".*?"" *(.+)$", RegexOptions.Compiled);
+        private static Regex _signalLineRE = new Regex(@"^\s*SG_ ", RegexOptions.Compiled);
+        private static Regex _signalRE = new Regex(@"^\s*SG_ (.+) : (\d+)\|(\d+)@(\d+)([\-+]) \((.+),(.+)\) \[(.+)\|(.+)\] ""(.*)"" (.+)$", RegexOptions.Compiled);
 
         public static string Translate(EmulatedSystem system, string filename, byte[] data, bool extended)
         {
@@ -32,21 +31,15 @@ namespace Quatezo.Emulator.CAN
             string test_name;
             if (filename.Contains('/'))
             {
-                var ma = _re1.Match(filename);
+                var ma = _pathFileNameRE.Match(filename);
                 if (ma.Success)
                     test_name = ma.Groups[1].Value;
                 else
                     test_name = filename;
-
-                ma = _re2.Match(filename);
-                if (ma.Success)
-                {
-                    string category = ma.Groups[1].Value;
-                }
             }
             else
             {
-                var ma = _re3.Match(filename);
+                var ma = _fileNameRE.Match(filename);
                 if (ma.Success)
                     test_name = ma.Groups[1].Value;
                 else
@@ -80,7 +73,7 @@ namespace Quatezo.Emulator.CAN
                             if (!line.Contains(@"CM_ "))
                             {
                                 // extract the message id from the line
-                                ma = _re4.Match(line);
+                                ma = _messageIdRE.Match(line);
                                 if (!ma.Success)
                                     throw new System.IO.InvalidDataException("Unable to parse line: '" + line + "'");
 
@@ -96,7 +89,7 @@ namespace Quatezo.Emulator.CAN
             string msg_name = null;
             uint msg_length = 0;
 
-            var Dhc = new JObject();
+            var signalComments = new JObject();
 
             Dictionary<String, UInt32> signalValType = new Dictionary<string, uint>();
             Dictionary<String, string> signalValSigType = new Dictionary<string, string>();
@@ -125,12 +118,11 @@ namespace Quatezo.Emulator.CAN
                         msg_name = null;
                         msg_length = 0;
 
-                        if ((ma = _re5.Match(line)).Success)
+                        if ((ma = _messageRE.Match(line)).Success)
                         {
                             msg_id = uint.Parse(ma.Groups[1].Value);
                             msg_name = ma.Groups[2].Value;
                             msg_length = uint.Parse(ma.Groups[3].Value);
-                            string msg_transmitter = ma.Groups[4].Value;
 
                             messageSignalCount[msg_name] = new Dictionary<string, int>();
 
@@ -204,52 +196,52 @@ namespace Quatezo.Emulator.CAN
                             noTranslation = true;
                         }
                     }
-                    else if ((ma = _re6.Match(line)).Success)
+                    else if ((ma = _signalCommentRE.Match(line)).Success)
                     {
                         string signal_name = ma.Groups[1].Value;
                         string description = ma.Groups[2].Value;
-                        Dhc[signal_name] = description;
+                        signalComments[signal_name] = description;
                     }
-                    else if ((ma = _re7.Match(line)).Success)
+                    else if ((ma = _signalValueTypeRE.Match(line)).Success)
                     {
                         string signal_name = ma.Groups[1].Value;
                         uint valtype = uint.Parse(ma.Groups[2].Value);
                         signalValType[signal_name] = valtype;
                     }
-                    else if ((ma = _re8.Match(line)).Success)
+                    else if ((ma = _signalTypeRE.Match(line)).Success)
                     {
                         uint msg_id_ = uint.Parse(ma.Groups[1].Value);
                         string signal_name = ma.Groups[2].Value;
                         string sigtype = ma.Groups[3].Value;
                         signalValSigType[signal_name] = sigtype;
                     }
-                    else if ((ma = _re9.Match(line)).Success)
+                    else if ((ma = _valueTableRE.Match(line)).Success)
                     {
                         // parse a enum value table
                         uint msg_id_ = uint.Parse(ma.Groups[1].Value);
                         string signal_name = ma.Groups[2].Value;
                         string lineRemainder = null;
-                        if ((ma = _re10.Match(line)).Success)
+                        if ((ma = _valueTableEntriesRE.Match(line)).Success)
                             lineRemainder = ma.Groups[1].Value;
                         var enumValues = new Dictionary<uint, String>();
                         while (lineRemainder != null)
                         {
                             // VAL_ 4 48_byte_long_signal "enum1" 1 "enum2" 2 ;
-                            if (!(ma = _re11.Match(lineRemainder)).Success)
+                            if (!(ma = _valueEntryRE.Match(lineRemainder)).Success)
                                 break;
                             uint val = uint.Parse(ma.Groups[1].Value);
                             string str1 = ma.Groups[2].Value;
                             enumValues[val] = str1;
-                            if ((ma = _re12.Match(lineRemainder)).Success)
+                            if ((ma = _nextValueEntriesRE.Match(lineRemainder)).Success)
                                 lineRemainder = ma.Groups[1].Value;
                             else
                                 lineRemainder = null;
                         }
                         valTable[signal_name] = enumValues;
                     }
-                    else if ((ma = _re13.Match(line)).Success)
+                    else if ((ma = _signalLineRE.Match(line)).Success)
                     {
-                        if (!(ma = _re14.Match(line)).Success)
+                        if (!(ma = _signalRE.Match(line)).Success)
                         {
                             noTranslation = true;
                             continue;
@@ -315,10 +307,10 @@ namespace Quatezo.Emulator.CAN
                                 new JProperty("db_units", (bit_length == 1) ? "boolean" : sig_units),
                                 new JProperty("db_bit_length", bit_length),
                                 new JProperty("db_bit_start", bit_start),
-                                new JProperty("db_scale", (object) ((sig_scale == double.NaN) ? null : (object)sig_scale)),
-                                new JProperty("db_offset", (object) ((sig_offset == double.NaN) ? null : (object)sig_offset)),
-                                new JProperty("db_min", (object) ((sig_min == double.NaN) ? null : (object)sig_min)),
-                                new JProperty("db_max", (object) ((sig_max == double.NaN) ? null : (object)sig_max)),
+                                new JProperty("db_scale", (sig_scale == double.NaN) ? null : (object)sig_scale),
+                                new JProperty("db_offset", (sig_offset == double.NaN) ? null : (object)sig_offset),
+                                new JProperty("db_min", (sig_min == double.NaN) ? null : (object)sig_min),
+                                new JProperty("db_max", (sig_max == double.NaN) ? null : (object)sig_max),
                                 new JProperty("name", sig_name),
                                 new JProperty("message_name", msg_name),
                                 new JProperty("data_type", "message_float64"),
@@ -373,7 +365,6 @@ namespace Quatezo.Emulator.CAN
                         if (signalNameCount[p["name"].ToString()] == 1)
                             signalNameCount[p["name"].ToString()] = -1;  // mark remaining name that ends up unique
 
-                        string parameter_name = p["name"].ToString();
                         p["name"] = p["name"] + "#" + ((n > 0) ? n : 1).ToString();
                         noTranslation = true;
                     }
@@ -392,7 +383,6 @@ namespace Quatezo.Emulator.CAN
                         if (messageSignalCount[p["message_name"].ToString()][p["name"].ToString()] == 1)
                             messageSignalCount[p["message_name"].ToString()][p["name"].ToString()] = -1;  // mark remaining name that ends up unique
 
-                        string parameter_name = p["name"].ToString();
                         p["name"] = p["name"] + "::" + p["message_name"].ToString() + "#" + ((n > 0) ? n : 1).ToString();
                         noTranslation = true;
                     }
@@ -408,7 +398,7 @@ namespace Quatezo.Emulator.CAN
             }
 
             // Apply floating point value types; the bit length must match the type
-            var repair1 = new JArray();
+            var keptParameters = new JArray();
             foreach (var kv in signalValType)
             {
                 string name = kv.Key;
@@ -448,12 +438,12 @@ namespace Quatezo.Emulator.CAN
                 var p = (JObject)parameters[i];
                 JToken v = p["reject"];
                 if (v == null || !(v.Value<bool>()))
-                    repair1.Add(p);
+                    keptParameters.Add(p);
             }
-            parameters = repair1;
+            parameters = keptParameters;
 
             // Clamp the limits to the range the bit length can hold
-            repair1 = new JArray();
+            keptParameters = new JArray();
             for (int i = 0; i < parameters.Count; ++i)
             {
                 var p = (JObject)parameters[i];
@@ -463,11 +453,11 @@ namespace Quatezo.Emulator.CAN
 
                 JToken v = p["category"];
                 if (v != null && v.ToString() == @"summary")
-                    repair1.Add(p);
+                    keptParameters.Add(p);
                 else if (p["db_data_format"].ToString().StartsWith("F"))
-                    repair1.Add(p);
+                    keptParameters.Add(p);
                 else if (p["db_bit_length"].Value<uint>() >= 64)
-                    repair1.Add(p);
+                    keptParameters.Add(p);
                 else
                 {
                     if (p["db_data_format"].ToString().StartsWith("U"))
@@ -491,7 +481,7 @@ namespace Quatezo.Emulator.CAN
                         noTranslation = true;
                         p["db_min"] = minTestValue;
                     }
-                    repair1.Add(p);
+                    keptParameters.Add(p);
                 }
             }
 
