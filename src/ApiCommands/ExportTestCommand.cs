@@ -29,7 +29,6 @@ namespace Quatezo.Emulator.ApiCommands
             string defaultFilename = sie_id + ".sxr";
 
             string finalfilename = ((filename != null) ? filename : defaultFilename);
-            string uri = string.Format("/setups/{0}/_all_docs", sie_id);
             byte[] data = Encoding.UTF8.GetBytes(_get_sxr(sie_id).ToString());
 
             using (HttpServerResponse response = request.CreateResponse())
@@ -69,7 +68,7 @@ namespace Quatezo.Emulator.ApiCommands
             for (int i = 0; i < specs.Count; ++i)
             {
                 var spec = specs[i];
-                spec["sort_order"] = new JValue((long)i);
+                spec["sort_order"] = new JValue(i);
                 setup.Add(spec);
             }
             return setup;

@@ -10,7 +10,7 @@ namespace Quatezo.Emulator.ApiCommands {
 
         protected override JToken GetResponseJson(HttpServerRequest request) {
             var time = DateTime.UtcNow;
-            var json = new JObject(
+            return new JObject(
                 new JProperty("year", time.Year),
                 new JProperty("yday", time.DayOfYear),
                 new JProperty("sec", time.Second),
@@ -21,7 +21,6 @@ namespace Quatezo.Emulator.ApiCommands {
                 new JProperty("day", time.Day),
                 new JProperty("wday", (int)time.DayOfWeek + 1)
             );
-            return json;
         }
     }
 }

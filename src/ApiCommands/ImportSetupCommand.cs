@@ -171,7 +171,7 @@ namespace Quatezo.Emulator.ApiCommands {
             for (int i = 0; i < setup.Count; i++) {
                 specs.Add((JObject)setup[i]);
             }
-            specs.Sort((IComparer<JObject>)_comparer);
+            specs.Sort(_comparer);
             setup = new JArray();
             for (int i = 0; i < specs.Count; i++) {
                 var spec = specs[i];

@@ -16,11 +16,10 @@ namespace Quatezo.Emulator.ApiCommands {
 
         public override void Dispatch(HttpServerRequest request) {
             using (HttpServerResponse response = request.CreateResponse()) {
-                var contentType = _isIE ? "text/html; charset=utf-8" : "text/event-stream";
                 response.StatusCode = HttpStatusCode.OK;
                 response.StatusDescription = "OK";
                 response.ContentLength = -1;
-                response.ContentType = contentType;
+                response.ContentType = _isIE ? "text/html; charset=utf-8" : "text/event-stream";
                 response.Headers["Content-Script-Type"] = "text/javascript";
                 response.Headers["Connection"] = "keep-alive";
                 response.Headers["Cache-Control"] = "private";

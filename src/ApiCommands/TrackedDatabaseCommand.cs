@@ -23,7 +23,7 @@ namespace Quatezo.Emulator.ApiCommands {
 
       string session_key = request.QueryString["session_key"];
       string match_id = request.QueryString["match_id"];
-      string m = request.Method;
+      string method = request.Method;
       bool found = false;
 
       string tdb_schema_name = null;
@@ -62,7 +62,7 @@ namespace Quatezo.Emulator.ApiCommands {
 
 
       if (tdb_docname != "") {
-        if (m == "GET") {
+        if (method == "GET") {
           if (tdb_docname.StartsWith("_")) {
             if (tdb_docname == "_all_docs") {
               // A synonym for GET <tdb-name>/
@@ -87,7 +87,7 @@ namespace Quatezo.Emulator.ApiCommands {
               res = new JObject(new JProperty("ok", false), new JProperty("error", "No such document"));
             }
           }
-        } else if (m == "POST" && tdb_docname == "_delta") {
+        } else if (method == "POST" && tdb_docname == "_delta") {
           JObject delta = JObject.Parse(requestData);
 
           JObject d_old = (JObject)delta["old"];
@@ -207,10 +207,10 @@ namespace Quatezo.Emulator.ApiCommands {
             }
 
             res = new JObject(new JProperty("ok", err == null),
-                              new JProperty("error", err == null ? (JToken)JValue.CreateNull() : new JValue(err))
+                              new JProperty("error", err == null ? JValue.CreateNull() : new JValue(err))
                               );
           }
-        } else if (m == "POST" || m == "PUT" || m == "DELETE") {
+        } else if (method == "POST" || method == "PUT" || method == "DELETE") {
           JToken comet_oldData = null;
           JToken comet_newData = null;
           JArray oldRows = Database.SqlExec(tdb_data_table, "SELECT content FROM \"%s\" WHERE db_name = @a AND id = @b AND deleted = ''", tdb_name, tdb_docname);
@@ -226,7 +226,7 @@ namespace Quatezo.Emulator.ApiCommands {
             oldRows = Database.SqlExec(tdb_data_table, @"DELETE FROM ""%s"" WHERE db_name = @a AND id = @b AND deleted = ''", tdb_name, tdb_docname);
             res = new JObject(new JProperty("ok", true));
           }
-          if (found && (m == "PUT" || m == "POST")) {
+          if (found && (method == "PUT" || method == "POST")) {
             Database.SqlExec(tdb_data_table, @"INSERT INTO ""%s"" (db_name, id, content, added) VALUES (@a, @b, @c, @d)", tdb_name, tdb_docname, requestData, stamp);
             comet_newData[tdb_docname] = JObject.Parse(requestData);
           }
@@ -244,7 +244,7 @@ namespace Quatezo.Emulator.ApiCommands {
           }
         }
       } else {
-        if (m == "GET") {
+        if (method == "GET") {
           if (tdb_name == "_all_dbs") {
             string id = match_id ?? "";
             JArray rows = Database.SqlExec(tdb_data_table, @"SELECT db_name, content FROM ""%s"" WHERE id = @a AND deleted = ''", id);
@@ -257,7 +257,7 @@ namespace Quatezo.Emulator.ApiCommands {
               }
             }
           }
-        } else if (m == "PUT") {
+        } else if (method == "PUT") {
           fmt_description = fmt_description ?? string.Format("Create database '{0}'", tdb_name);
           Database.SqlExec(tdb_data_table, @"INSERT INTO ""%s"" (db_name, id, content, added) VALUES (@a, @b, @c, @d)", tdb_name, "", requestData, stamp);
           res = new JObject(new JProperty("ok", true));
@@ -266,7 +266,7 @@ namespace Quatezo.Emulator.ApiCommands {
             new JProperty("schema", tdb_schema_name),
             new JProperty("db", tdb_name)
             );
-        } else if (m == "DELETE") {
+        } else if (method == "DELETE") {
           JArray db_names;
           if (requestData != null && requestData.Length > 0) {
             db_names = JArray.Parse(requestData);
@@ -297,7 +297,6 @@ namespace Quatezo.Emulator.ApiCommands {
                   new JProperty("deleted", oldRows)
                   );
               }
-              return;
             });
           
           res = new JObject(

@@ -13,9 +13,7 @@ namespace Quatezo.Emulator.CAN
 
         public static string Translate(EmulatedSystem system, string filename, byte[] str, bool extended)
         {
-            var filepath = filename;
-            var test_dir = Path.GetFileNameWithoutExtension(filepath);
-            var directory = Path.GetDirectoryName(filepath);
+            var test_dir = Path.GetFileNameWithoutExtension(filename);
 
             JArray msgs_summary = new JArray();
             msgs_summary.Add(new JObject(
