@@ -23,7 +23,7 @@ namespace Quatezo.Emulator
 			InitializeComponent();
 		}
 
-		private void _httpCheckBox_CheckedChanged(object sender, EventArgs e)
+		private void OnHttpCheckChanged(object sender, EventArgs e)
 		{
 			_httpPortField.Enabled = _httpCheckBox.Checked;
 		}
@@ -125,7 +125,7 @@ namespace Quatezo.Emulator
 			this._httpCheckBox.TabIndex = 0;
 			this._httpCheckBox.Text = "Listen for HTTP connections on port:";
 			this._httpCheckBox.UseVisualStyleBackColor = true;
-			this._httpCheckBox.CheckedChanged += new System.EventHandler(this._httpCheckBox_CheckedChanged);
+			this._httpCheckBox.CheckedChanged += new System.EventHandler(this.OnHttpCheckChanged);
 			// 
 			// _httpPortField
 			// 

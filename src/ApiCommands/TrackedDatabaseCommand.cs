@@ -11,8 +11,8 @@ namespace Quatezo.Emulator.ApiCommands {
     public TrackedDatabaseCommand(EmulatedSystem system, ArmadaDatabase database) : base(system, database) {
     }
 
-    private static Regex _tdbRE1 = new Regex(@"^/api/tracked_db/(?:([-\w_/]+)/)([-\w_]+)/([-\w_\.@~%]*)$", RegexOptions.Compiled);
-    private static Regex _tdbRE2 = new Regex(@"^/api/tracked_db/(?:([-\w_/]+)/)([-\w_]*)$", RegexOptions.Compiled);
+    private static Regex _documentPathRE = new Regex(@"^/api/tracked_db/(?:([-\w_/]+)/)([-\w_]+)/([-\w_\.@~%]*)$", RegexOptions.Compiled);
+    private static Regex _databasePathRE = new Regex(@"^/api/tracked_db/(?:([-\w_/]+)/)([-\w_]*)$", RegexOptions.Compiled);
     protected override JToken GetResponseJson(HttpServerRequest request) {
       string requestData;
       using(Stream requestStream = request.GetRequestStream()) {
@@ -31,18 +31,18 @@ namespace Quatezo.Emulator.ApiCommands {
       string tdb_docname = null;
       JToken res = null;
 
-      Match tdbRE1 = _tdbRE1.Match(request.Path);
+      Match documentMatch = _documentPathRE.Match(request.Path);
 
-      if (tdbRE1.Success) {
-        tdb_schema_name = tdbRE1.Groups[1].Value;
-        tdb_name = tdbRE1.Groups[2].Value;
-        tdb_docname = tdbRE1.Groups[3].Value;
+      if (documentMatch.Success) {
+        tdb_schema_name = documentMatch.Groups[1].Value;
+        tdb_name = documentMatch.Groups[2].Value;
+        tdb_docname = documentMatch.Groups[3].Value;
       } else {
-        Match tdbRE2 = _tdbRE2.Match(request.Path);
-        if (tdbRE2.Success) {
+        Match databaseMatch = _databasePathRE.Match(request.Path);
+        if (databaseMatch.Success) {
           tdb_docname = "";  // default: fetch all docs/dbs
-          tdb_schema_name = tdbRE2.Groups[1].Value;
-          tdb_name = tdbRE2.Groups[2].Value;
+          tdb_schema_name = databaseMatch.Groups[1].Value;
+          tdb_name = databaseMatch.Groups[2].Value;
         } else {
           return null;
         }

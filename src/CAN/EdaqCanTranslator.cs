@@ -11,7 +11,7 @@ namespace Quatezo.Emulator.CAN
     {
         private static string[] REQUIRED_FIELDS = new string[] { "value", "dataformat", "bitlength", "scale", "offset", "units", "bitpos", "min", "max", "description", "id", "mask" };
 
-        public static string Translate(EmulatedSystem system, string filename, byte[] str, bool extended)
+        public static string Translate(EmulatedSystem system, string filename, byte[] content, bool extended)
         {
             var test_dir = Path.GetFileNameWithoutExtension(filename);
 
@@ -23,8 +23,8 @@ namespace Quatezo.Emulator.CAN
                 new JProperty("test_name", test_dir),
                 new JProperty("test_title", test_dir)));
 
-            using (var msec = new MemoryStream(str))
-            using (var csv = new StreamReader(msec, Encoding.Default))
+            using (var stream = new MemoryStream(content))
+            using (var csv = new StreamReader(stream, Encoding.Default))
             {
                 string[] header = csv.ReadLine().Split('\t');
                 bool hasError = false;
