@@ -6,7 +6,7 @@ namespace Quatezo.Emulator
 {
     public class HttpHeaders : IEnumerable<KeyValuePair<string,string>>
     {
-        private Dictionary<string, string> _headers = new Dictionary<string, string>();
+        private Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public IEnumerator<KeyValuePair<string,string>> GetEnumerator()
         {

@@ -10,6 +10,7 @@ namespace Quatezo.Emulator
     {
         private HttpStream _stream;
         private Boolean _sent = false;
+        private Boolean _chunked = false;
 
         internal HttpServerResponse(HttpStream stream)
         {
@@ -28,7 +29,10 @@ namespace Quatezo.Emulator
         public Stream OpenResponseStream()
         {
             if (!_sent)
+            {
+                _chunked = true;
                 SendResponse();
+            }
 
             return new ChunkedTransferEncodedStream(_stream, true);
         }
@@ -38,10 +42,11 @@ namespace Quatezo.Emulator
             if (_sent)
                 throw new InvalidOperationException("The response has already been sent");
 
-            if (ContentLength >= 0)
+            // A body written to the response stream goes out chunked, so its length is not sent
+            if (ContentLength >= 0 && !_chunked)
                 Headers["Content-Length"] = ContentLength.ToString();
 
-            if (ContentLength != 0)
+            if (_chunked)
             {
                 Headers["Content-Type"] = ContentType;
                 Headers["Transfer-Encoding"] = "chunked";

@@ -25,6 +25,8 @@ namespace Quatezo.Emulator.Tests
 
                 Assert.Equal(HttpStatusCode.OK, response.Item1);
                 Assert.NotNull(JObject.Parse(response.Item2).Property(property));
+                using (var client = new System.Net.Http.HttpClient())
+                    Assert.NotNull(JObject.Parse(client.GetStringAsync("http://127.0.0.1:" + host.Server.HttpPort + path).Result).Property(property));
             }
         }
 
