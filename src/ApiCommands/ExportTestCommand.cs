@@ -29,10 +29,17 @@ namespace Quatezo.Emulator.ApiCommands
             string defaultFilename = sie_id + ".sxr";
 
             string finalfilename = ((filename != null) ? filename : defaultFilename);
-            byte[] data = Encoding.UTF8.GetBytes(_get_sxr(sie_id).ToString());
+            JArray setup = _get_sxr(sie_id);
 
             using (HttpServerResponse response = request.CreateResponse())
             {
+                if (setup == null)
+                {
+                    response.StatusCode = global::System.Net.HttpStatusCode.NotFound;
+                    response.StatusDescription = "Not Found";
+                    return;
+                }
+                byte[] data = Encoding.UTF8.GetBytes(setup.ToString());
                 response.StatusCode = global::System.Net.HttpStatusCode.OK;
                 response.StatusDescription = "OK";
                 response.ContentLength = data.Length;
@@ -88,10 +95,10 @@ namespace Quatezo.Emulator.ApiCommands
 
                 int aOrder = int.MaxValue;
                 int bOrder = int.MaxValue;
-                if (a.Property("sort_order") != null)
-                    int.TryParse(a["sort_order"].ToString(), out aOrder);
-                if (b.Property("sort_order") != null)
-                    int.TryParse(b["sort_order"].ToString(), out bOrder);
+                if (a.Property("sort_order") != null && !int.TryParse(a["sort_order"].ToString(), out aOrder))
+                    aOrder = int.MaxValue;
+                if (b.Property("sort_order") != null && !int.TryParse(b["sort_order"].ToString(), out bOrder))
+                    bOrder = int.MaxValue;
                 return aOrder.CompareTo(bOrder);
             }
         }

@@ -155,11 +155,11 @@ namespace Quatezo.Emulator.ApiCommands {
                 }
                 var orderA = int.MaxValue;
                 var orderB = int.MaxValue;
-                if (a.Property("sort_order") != null) {
-                    int.TryParse(a["sort_order"].ToString(), out orderA);
+                if (a.Property("sort_order") != null && !int.TryParse(a["sort_order"].ToString(), out orderA)) {
+                    orderA = int.MaxValue;
                 }
-                if (b.Property("sort_order") != null) {
-                    int.TryParse(b["sort_order"].ToString(), out orderB);
+                if (b.Property("sort_order") != null && !int.TryParse(b["sort_order"].ToString(), out orderB)) {
+                    orderB = int.MaxValue;
                 }
                 return orderA.CompareTo(orderB);
             }

@@ -36,15 +36,18 @@ namespace Quatezo.Emulator.Tests
         {
             using (var host = new EmulatorHost())
             {
-                var sxr = "[{\"id\":\"b\",\"name\":\"second\",\"sort_order\":7},{\"id\":\"a\",\"name\":\"first\",\"sort_order\":3},{\"category\":\"summary\"}]";
+                var sxr = "[{\"id\":\"c\",\"name\":\"last\",\"sort_order\":null},{\"id\":\"b\",\"name\":\"second\",\"sort_order\":7},{\"id\":\"a\",\"name\":\"first\",\"sort_order\":3},{\"category\":\"summary\"}]";
 
                 var setup = ImportAndExport(host, "sxr", "rig.sxr", sxr);
                 var again = ImportAndExport(host, "sxr", "rig.sxr", sxr);
+                host.Send("PUT", "/api/tracked_db/setups/" + setup[0]["setup_id"] + "/added", "{\"name\":\"added\",\"sort_order\":\"\"}");
 
-                Assert.Equal(new[] { null, "first", "second" }, setup.Select(spec => (String)spec["name"]));
-                Assert.Equal(new[] { 0, 1, 2 }, setup.Select(spec => (int)spec["sort_order"]));
+                Assert.Equal(new[] { null, "first", "second", "last" }, setup.Select(spec => (String)spec["name"]));
+                Assert.Equal(new[] { 0, 1, 2, 3 }, setup.Select(spec => (int)spec["sort_order"]));
+                Assert.Equal("added", (String)JArray.Parse(host.Send("GET", "/api/test/" + setup[0]["setup_id"] + "/export").Item2)[4]["name"]);
                 Assert.Equal("rig", (String)setup[0]["test_name"]);
                 Assert.Equal("rig_001", (String)again[0]["test_name"]);
+                Assert.Equal(HttpStatusCode.NotFound, host.Send("GET", "/api/test/none/export").Item1);
             }
         }
 
