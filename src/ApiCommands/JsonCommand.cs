@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -18,7 +19,8 @@ namespace Quatezo.Emulator.ApiCommands {
                 JToken json = null;
                 try {
                     json = GetResponseJson(request);
-                } catch (Exception) {
+                } catch (Exception e) {
+                    Trace.TraceError("{0} {1}: {2}", request.Method, request.Path, e);
                 }
                 if (json == null) {
                     response.StatusCode = HttpStatusCode.InternalServerError;

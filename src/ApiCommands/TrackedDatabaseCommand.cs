@@ -222,13 +222,15 @@ namespace Quatezo.Emulator.ApiCommands {
             comet_oldData[tdb_docname] = oldRows.Count==0?(JToken)JValue.CreateNull():JObject.Parse(oldRows[0]["content"].ToString());
           }
 
+          if (found && (method == "PUT" || method == "POST")) {
+            comet_newData[tdb_docname] = JObject.Parse(requestData);
+          }
           if (found) {
             oldRows = Database.SqlExec(tdb_data_table, @"DELETE FROM ""%s"" WHERE db_name = @a AND id = @b AND deleted = ''", tdb_name, tdb_docname);
             res = new JObject(new JProperty("ok", true));
           }
           if (found && (method == "PUT" || method == "POST")) {
             Database.SqlExec(tdb_data_table, @"INSERT INTO ""%s"" (db_name, id, content, added) VALUES (@a, @b, @c, @d)", tdb_name, tdb_docname, requestData, stamp);
-            comet_newData[tdb_docname] = JObject.Parse(requestData);
           }
 
           if (found) {
@@ -277,6 +279,7 @@ namespace Quatezo.Emulator.ApiCommands {
 
           JArray _deleted = new JArray();
           JArray _nondeleted = new JArray();
+          JArray comet_deletes = new JArray();
 
           Database.Transaction(delegate{
               foreach (JToken idValue in db_names) {
@@ -290,14 +293,16 @@ namespace Quatezo.Emulator.ApiCommands {
 
                 _deleted.Add(new JValue(id));
                 
-                comet_type = "#tracked_db_delete";
-                comet_data = new JObject(
+                comet_deletes.Add(new JObject(
                   new JProperty("schema", tdb_schema_name),
                   new JProperty("db", id),
                   new JProperty("deleted", oldRows)
-                  );
+                  ));
               }
             });
+          foreach (JToken deleted in comet_deletes) {
+            System.RaiseCometEvent("[[\"#tracked_db_delete\", " + deleted.ToString(Formatting.None) + "]]");
+          }
           
           res = new JObject(
             new JProperty("requested", db_names),

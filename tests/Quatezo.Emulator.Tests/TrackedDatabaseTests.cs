@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -14,6 +18,13 @@ namespace Quatezo.Emulator.Tests
             {
                 Assert.Equal("{\"ok\":true}", host.Send("PUT", "/api/tracked_db/setups/rig1", "{\"title\":\"Rig 1\"}").Item2);
                 Assert.Equal("{\"ok\":true}", host.Send("PUT", "/api/tracked_db/setups/rig1/ch1", "{\"units\":\"V\"}").Item2);
+                var record = new StringWriter();
+                var listener = new TextWriterTraceListener(record);
+                Trace.Listeners.Add(listener);
+                Assert.Equal(HttpStatusCode.InternalServerError, host.Send("PUT", "/api/tracked_db/setups/rig1/ch1", "units=mV").Item1);
+                Trace.Listeners.Remove(listener);
+                listener.Flush();
+                Assert.Contains("PUT /api/tracked_db/setups/rig1/ch1: Newtonsoft.Json.JsonReaderException", record.ToString());
                 Assert.Equal("{\"units\":\"V\"}", host.Send("GET", "/api/tracked_db/setups/rig1/ch1").Item2);
 
                 var delta = "{\"old\":{\"ch1\":{\"units\":\"V\"},\"ch2\":null},\"new\":{\"ch1\":{\"units\":\"mV\"},\"ch2\":{\"units\":\"A\"}}}";
@@ -26,6 +37,14 @@ namespace Quatezo.Emulator.Tests
                 var deleted = JObject.Parse(host.Send("DELETE", "/api/tracked_db/setups/rig1").Item2);
                 Assert.Equal("rig1", (String)Assert.Single(deleted["deleted"]));
                 Assert.Equal("No such document", (String)JObject.Parse(host.Send("GET", "/api/tracked_db/setups/rig1/ch1").Item2)["error"]);
+
+                host.Send("PUT", "/api/tracked_db/setups/rig2", "{}");
+                host.Send("PUT", "/api/tracked_db/setups/rig3", "{}");
+                var announced = new List<String>();
+                host.System.CometEvent += (sender, e) => { lock (announced) announced.Add(e.Str); };
+                host.Send("DELETE", "/api/tracked_db/setups/", "[\"rig2\",\"rig3\"]");
+                lock (announced)
+                    Assert.Equal(new[] { "rig2", "rig3" }, announced.Where(e => e.StartsWith("[[\"#tracked_db_delete\"")).Select(e => (String)JArray.Parse(e)[0][1]["db"]));
             }
         }
 
