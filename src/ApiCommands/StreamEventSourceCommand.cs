@@ -50,19 +50,6 @@ namespace Quatezo.Emulator.ApiCommands {
                         responseWriter.Write("data: {0}\n\n", str);
                     });
 
-                    // Send 'add' events for the root device and all devices
-                    var devices = new List<EmulatedDevice>();
-                    System.GetDevicesThreadSafe(devices);
-                    foreach (var str in System.RootDevice.GetAddEvents()) {
-                        writeEvent(str);
-                    }
-                    foreach(var device in devices) {
-                        foreach(var str in device.GetAddEvents()) {
-                            writeEvent(str);
-                        }
-                    }
-                    responseWriter.Flush();
-
                     var queue = new Queue<CometEventArgs>();
                     EventHandler<CometEventArgs> cometHandler = (sender, e) => {
                         lock (queue) {
@@ -73,6 +60,19 @@ namespace Quatezo.Emulator.ApiCommands {
 
                     try {
                         System.CometEvent += cometHandler;
+                        // Send 'add' events for the root device and all devices
+                        var devices = new List<EmulatedDevice>();
+                        System.GetDevicesThreadSafe(devices);
+                        foreach (var str in System.RootDevice.GetAddEvents()) {
+                            writeEvent(str);
+                        }
+                        foreach(var device in devices) {
+                            foreach(var str in device.GetAddEvents()) {
+                                writeEvent(str);
+                            }
+                        }
+                        responseWriter.Flush();
+
                         while (true) {
                             semaphore.Wait();
                             CometEventArgs e;
