@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace Quatezo.Emulator.Tests
         [InlineData("/api/version", "setup_version")]
         [InlineData("/api/system/get_datetime", "yday")]
         [InlineData("/api/system/acknowledge_notify", "result")]
-        public void EachRouteAnswersFromItsCommand(String path, String property)
+        public async Task EachRouteAnswersFromItsCommand(String path, String property)
         {
             using (var host = new EmulatorHost())
             {
@@ -26,7 +27,7 @@ namespace Quatezo.Emulator.Tests
                 Assert.Equal(HttpStatusCode.OK, response.Item1);
                 Assert.NotNull(JObject.Parse(response.Item2).Property(property));
                 using (var client = new System.Net.Http.HttpClient())
-                    Assert.NotNull(JObject.Parse(client.GetStringAsync("http://127.0.0.1:" + host.Server.HttpPort + path).Result).Property(property));
+                    Assert.NotNull(JObject.Parse(await client.GetStringAsync("http://127.0.0.1:" + host.Server.HttpPort + path)).Property(property));
             }
         }
 
