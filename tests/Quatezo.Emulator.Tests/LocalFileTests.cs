@@ -17,14 +17,15 @@ namespace Quatezo.Emulator.Tests
                 Assert.Equal("{\"result\":true}", host.Send("POST", "/api/upload_local_file?uploadFileName=notes.txt", "one\r\ntwo", "text/plain").Item2);
 
                 var download = host.Send("GET", "/api/download_local_file?downloadFileName=notes.txt");
+
+                Assert.Equal(Tuple.Create(HttpStatusCode.OK, "one\r\ntwo"), download);
+
                 using (var client = new TcpClient(IPAddress.Loopback.ToString(), host.Server.HttpPort.Value))
                 {
                     var request = Encoding.ASCII.GetBytes("POST /api/upload_local_file?uploadFileName=lower.txt HTTP/1.1\r\ncontent-length: 5\r\n\r\nthree");
                     client.GetStream().Write(request, 0, request.Length);
                     client.GetStream().ReadByte();
                 }
-
-                Assert.Equal(Tuple.Create(HttpStatusCode.OK, "one\r\ntwo"), download);
                 Assert.Equal("three", host.Send("GET", "/api/download_local_file?downloadFileName=lower.txt").Item2);
             }
         }
